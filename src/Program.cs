@@ -445,6 +445,9 @@ namespace ValroNia.GameLink
                 // exits at once.
                 var p = Process.GetProcessById(parentPid);
                 p.WaitForExit();
+                // Mono returns from WaitForExit at once for a process it did not start, so the
+                // exit is polled as well.
+                while (!p.HasExited) Thread.Sleep(200);
             }
             catch (Exception) { }
             Emit("{\"t\":\"event\",\"event\":\"parent-gone\",\"pid\":" + parentPid + "}");
