@@ -45,8 +45,9 @@ void *CreateNamedPipeW(const uint16_t *name, uint32_t openMode, uint32_t pipeMod
     uint32_t maxInstances, uint32_t outBufferSize, uint32_t inBufferSize, uint32_t defaultTimeout,
     void *securityAttributes)
 {
-    // sun_path[0] stays 0, which makes the name abstract; the rest is the name as UTF-8. Names
-    // of Game Link are letters, digits and _-. so no surrogate pairs occur.
+    // sun_path[0] stays 0, which makes the name abstract; the rest is the name as UTF-8. Game
+    // Link's pipe names pass char.IsLetterOrDigit, which no surrogate does, so a char takes at
+    // most three bytes.
     struct sockaddr_un addr;
     memset(&addr, 0, sizeof(addr));
     addr.sun_family = AF_UNIX;
