@@ -314,6 +314,9 @@ namespace ValroNia.GameLink
                 {
                     Emit("{\"t\":\"error\",\"error\":" + Json("waiting for the game failed (Windows error " +
                          Marshal.GetLastWin32Error() + ")") + "}");
+                    // A game that opened the pipe and closed it again before the call leaves it
+                    // closing, and every later call fails the same way until it is disconnected.
+                    DisconnectNamedPipe(pipe);
                     Thread.Sleep(500);
                     continue;
                 }

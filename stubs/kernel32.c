@@ -23,6 +23,7 @@
 #define ERROR_NOT_ENOUGH_MEMORY 8
 #define ERROR_BROKEN_PIPE 109
 #define ERROR_BAD_PIPE 230
+#define ERROR_NO_DATA 232
 #define ERROR_FILENAME_EXCED_RANGE 206
 #define ERROR_OPERATION_ABORTED 995
 
@@ -93,8 +94,12 @@ void *CreateNamedPipeW(const uint16_t *name, uint32_t openMode, uint32_t pipeMod
 int ConnectNamedPipe(Pipe *p, void *overlapped)
 {
     // Blocks until the game opens the pipe.
-    p->game = accept(p->listener, NULL, NULL);
-    return p->game < 0 ? Fail(errno == EINTR ? ERROR_OPERATION_ABORTED : ERROR_BAD_PIPE) : 1;
+    if (p->game < 0) p->game = accept(p->listener, NULL, NULL);
+    if (p->game < 0) return Fail(errno == EINTR ? ERROR_OPERATION_ABORTED : ERROR_BAD_PIPE);
+    // As on Windows, a game that opened the pipe and closed it again, writing nothing, before
+    // this call leaves the pipe closing: the call fails with no data until DisconnectNamedPipe.
+    char c;
+    return recv(p->game, &c, 1, MSG_PEEK | MSG_DONTWAIT) == 0 ? Fail(ERROR_NO_DATA) : 1;
 }
 
 int ReadFile(Pipe *p, uint8_t *buffer, uint32_t toRead, uint32_t *read, void *overlapped)

@@ -219,8 +219,11 @@ namespace ValroNia.GameLink.Tests
                 {
                     link.WaitFor("game-connected");
                     game.Send(a, 0, 100, SocketFlags.None);
+                    // A game that opens the pipe and closes it again before Game Link waits for it.
+                    link.Game().Dispose();
                 }
                 link.WaitFor("game-disconnected");
+                Assert.Contains("(Windows error 232)", link.Next());
                 using (var game = link.Game())
                 {
                     link.WaitFor("game-connected");
