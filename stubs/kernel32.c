@@ -11,6 +11,7 @@
 // signal interrupts fails instead of waiting on: Mono interrupts the blocked pipe thread that way
 // when the process exits, and would wait for it forever otherwise.
 #include <errno.h>
+#include <poll.h>
 #include <stddef.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -93,13 +94,15 @@ void *CreateNamedPipeW(const uint16_t *name, uint32_t openMode, uint32_t pipeMod
 
 int ConnectNamedPipe(Pipe *p, void *overlapped)
 {
+    // As on Windows, a game that opened the pipe and closed it again, writing nothing, before
+    // this call leaves the pipe closing: the call fails with no data until DisconnectNamedPipe.
+    struct pollfd waiting = { p->listener, POLLIN, 0 };
+    int before = p->game >= 0 || poll(&waiting, 1, 0) > 0;
     // Blocks until the game opens the pipe.
     if (p->game < 0) p->game = accept(p->listener, NULL, NULL);
     if (p->game < 0) return Fail(errno == EINTR ? ERROR_OPERATION_ABORTED : ERROR_BAD_PIPE);
-    // As on Windows, a game that opened the pipe and closed it again, writing nothing, before
-    // this call leaves the pipe closing: the call fails with no data until DisconnectNamedPipe.
     char c;
-    return recv(p->game, &c, 1, MSG_PEEK | MSG_DONTWAIT) == 0 ? Fail(ERROR_NO_DATA) : 1;
+    return before && recv(p->game, &c, 1, MSG_PEEK | MSG_DONTWAIT) == 0 ? Fail(ERROR_NO_DATA) : 1;
 }
 
 int ReadFile(Pipe *p, uint8_t *buffer, uint32_t toRead, uint32_t *read, void *overlapped)
