@@ -303,7 +303,7 @@ namespace ValroNia.GameLink
             // Sized for one full read plus up to FRAME_SIZE - 1 leftover bytes, because Consume
             // always leaves fewer than FRAME_SIZE bytes behind. When leftovers exist, a read is
             // copied in over more than one pass of the inner loop.
-            byte[] acc = new byte[PIPE_BUFFER + FRAME_SIZE]; // one read plus whatever is partial between reads
+            byte[] acc = new byte[PIPE_BUFFER + FRAME_SIZE];
             while (true)
             {
                 // ERROR_PIPE_CONNECTED means the game connected between creation and this call. It
